@@ -600,6 +600,7 @@ internal class HttpApi
     private static string OpenFolderDialog()
     {
         string result = "";
+#if WINDOWS
         var t = new System.Threading.Thread(() => {
             try {
                 var dlg = new System.Windows.Forms.FolderBrowserDialog {
@@ -613,6 +614,7 @@ internal class HttpApi
         });
         t.SetApartmentState(System.Threading.ApartmentState.STA);
         t.Start(); t.Join(30000);
+#endif
         return result;
     }
 }

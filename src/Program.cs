@@ -87,10 +87,14 @@ internal class Program {
         if (!isTray) cli.Start();  // tray mode: no Console.ReadLine on a hidden console - quit from the tray instead
 
         if (isTray) {
+#if WINDOWS
             TrayWindow.Show("http://127.0.0.1:" + cfg.Port, dataDir,
                 () => { if (!http.Start()) throw new InvalidOperationException(http.LastStartError); tx.Resume(); },
                 () => { tx.Stop(); http.Stop(); },
                 () => { exiting = true; });
+#else
+            Console.WriteLine("tray icon unavailable: the notification-area icon needs Windows");
+#endif
         } else {
             while (!exiting && !quit) Thread.Sleep(250);
         }

@@ -3,10 +3,6 @@ using System.Text.Json;
 namespace Flex;
 
 // Shared base for movies, shows & episodes
-public enum MatchState { Unmatched = 0, Probed = 1, Matching = 2, Matched = 3, NeedsPick = 4, Manual = 5 }
-public enum LibraryType { Movies = 0, Shows = 1 }
-public enum Role { Owner = 0, Member = 1 }
-public enum Aspect { Poster = 0, Backdrop = 1, Logo = 2, Thumb = 3 }
 
 /// <summary>
 /// Common fields for movies and episodes; the probe fills the codec, size and track fields, and
