@@ -198,13 +198,20 @@ internal class HttpApi
             if (user == null && !lanOpen) { WriteJson(ctx, "{\"error\":\"auth required\"}", 401); return; }
         }
 
+        if (path == "/auth/create" && req.HttpMethod == "POST") {
+            var b = ParseBody(ReadBody(req));
+            WriteJson(ctx, api.CreateLogin(token, Str(b, "name"), Str(b, "password"), Str(b, "pin"))); return;
+        }
         if (path == "/api/user") { WriteJson(ctx, api.UserJson(user)); return; }
         if (path == "/api/libraries") { WriteJson(ctx, api.ScanPost()); return; }
         if (path == "/api/libraries/add" && req.HttpMethod == "POST") {
             if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
-            api.AddLibrary(Str(b, "path"), NumJ(b, "type")); // add now, scan async
-            if (ScanAction != null) new System.Threading.Thread(() => ScanAction()) { IsBackground = true }.Start();
+            api.AddLibrary(Str(b, "path"), NumJ(b, "type")); // add now, scan async, then watch it
+            if (ScanAction != null) new System.Threading.Thread(() => {
+                ScanAction();
+                if (cfg.Scanner) Scanner.WatchLibraries(store, lib => ScanAction());
+            }) { IsBackground = true }.Start();
             WriteJson(ctx, "{\"ok\":1}"); return;
         }
         if (path == "/api/libraries/remove" && req.HttpMethod == "POST") {
@@ -435,7 +442,7 @@ internal class HttpApi
             if (parts.Length == 3 && long.TryParse(parts[1], out long tid) && long.TryParse(parts[2], out long ms)) {
                 var item = store.FindMovie(tid) as MediaBase ?? (MediaBase?)store.FindEpisode(tid);
                 if (item != null) {
-                    var jpg = Sprite.FrameAt(cfg, store.DataDir, item.FilePath, tid, ms);
+                    var jpg = Sprite.FrameAt(cfg, store.DataDir, item.FilePath, tid, ms / 1000);
                     if (jpg != "") { ctx.Response.Headers.Add("Cache-Control", "public, max-age=86400"); WriteFile(ctx, jpg); return; }
                 }
             }
@@ -465,7 +472,7 @@ internal class HttpApi
             // optional resize: /art/{file}?w=240
             var w = NumQ(req, "w");
             if (w > 0) {
-                var th = Thumbs.Get(store.DataDir, file, (int)w);
+                var th = Thumbs.Get(store.DataDir, System.IO.Path.GetRelativePath(parent, full), (int)w);
                 if (th != "") { ctx.Response.Headers.Add("Cache-Control", "public, max-age=86400"); WriteFile(ctx, th); return; }
             }
             WriteFile(ctx, full); return;

@@ -88,9 +88,8 @@ internal class Probe {
 
     private static double NumD(Dictionary<string, JsonElement>? o, string k) {
         if (o == null || !o.ContainsKey(k)) return 0;
-        // bit_rate arrives from ffprobe as a JSON string, so GetDouble throws and the result is 0;
-        // track bit rates are therefore usually 0.
-        try { var v = o[k]; return v.GetDouble(); } catch (Exception) { return 0; }
+        // bit_rate arrives from ffprobe as a JSON string, which GetNum parses.
+        try { return JsonX.GetNum(o[k]); } catch (Exception) { return 0; }
     }
 
     private static string Str(Dictionary<string, JsonElement>? o, string k) {

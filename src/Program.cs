@@ -95,9 +95,9 @@ internal class Program {
 #else
             Console.WriteLine("tray icon unavailable: the notification-area icon needs Windows");
 #endif
-        } else {
-            while (!exiting && !quit) Thread.Sleep(250);
         }
+        // Both modes wait here: the console's quit, the tray's Quit or /api/stop ends the wait.
+        while (!exiting && !quit) Thread.Sleep(250);
         // Shutdown runs relay, HTTP and transcoder first, then saves, so no request changes the
         // store after the final save.
         relay.Stop();

@@ -464,9 +464,8 @@ internal class Scanner
                 foreach (var ext in new[] { ".jpg", ".jpeg", ".png" })
                 {
                     var p = Path.Combine(dir, stem + ext);
-                    // This break leaves only the inner loop, so later stems can still overwrite;
-                    // the last match among poster, folder and show wins.
-                    if (File.Exists(p)) { item.PosterPath = p; break; }
+                    // The first match among poster, folder and show wins.
+                    if (item.PosterPath == "" && File.Exists(p)) item.PosterPath = p;
                 }
         }
         foreach (var stem in new[] { "fanart", "backdrop" })
@@ -523,8 +522,7 @@ internal class Scanner
         // Four digits always fit a long, so Parse cannot overflow here.
         if (m.Success) item.Year = long.Parse(m.Groups[1].Value);
         m = Regex.Match(text, @"<rating>([0-9.]+)</rating>", RegexOptions.IgnoreCase);
-        // The pattern allows inputs like "1.2.3", which make double.Parse throw, and no catch here
-        // stops that reaching the caller.
-        if (m.Success) item.Rating = double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        // The pattern lets "1.2.3" through; a rating that does not parse is skipped.
+        if (m.Success && double.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double rating)) item.Rating = rating;
     }
 }

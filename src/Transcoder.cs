@@ -183,8 +183,8 @@ class Transcoder
     }
 
     /// <summary>
-    /// Each pass claims at most one job and then sleeps 300 ms. Reaching N concurrent jobs
-    /// therefore needs N passes, and each Run blocks the loop until ffmpeg exits.
+    /// Each pass claims at most one job, starts it on a thread of its own and then sleeps 300 ms,
+    /// so reaching N concurrent jobs takes N passes.
     /// </summary>
     private void Loop()
     {
@@ -217,57 +217,61 @@ class Transcoder
 
             if (next != null)
             {
-                try
+                // Each claimed job runs on its own thread, so up to the limit encode side by side.
+                new Thread(() =>
                 {
-                    MediaBase? item = store.FindMovie(next.ItemId);
-                    if (item == null)
+                    try
                     {
-                        item = store.FindEpisode(next.ItemId);
-                    }
-                    if (item == null)
-                    {
-                        // Error codes below zero are local failures: -2 means the item is missing,
-                        // -1 means an exception, -3 means the folder could not be created, and -22
-                        // means an empty subtitle. Positive values are ffmpeg exit codes, or 1
-                        // when ffmpeg printed an error line.
-                        next.Error = -2;
-                        next.Active = false;
-                        store.Save();
-                        continue;
-                    }
-
-                    // An item that was never probed has no height to pick rungs by.
-                    if (item.Height == 0)
-                    {
-                        Probe.Run(cfg, item);
-                    }
-
-                    // Drop rungs that would only upscale.
-                    var rung = Ladder.Named(next.Quality);
-                    // A copy rung is never dropped here. An item whose height is still unknown (0)
-                    // keeps all of its rungs.
-                    if (rung != null && !rung.Copy && item.Height > 0 && rung.Height > item.Height)
-                    {
-                        lock (gate)
+                        MediaBase? item = store.FindMovie(next.ItemId);
+                        if (item == null)
                         {
-                            // The job is removed rather than marked failed, so the next Ensure
-                            // queues it again.
-                            store.Jobs.RemoveAll(j => j.ItemId == next.ItemId && j.Quality == next.Quality);
+                            item = store.FindEpisode(next.ItemId);
                         }
-                        store.Save();
-                        continue;
-                    }
+                        if (item == null)
+                        {
+                            // Error codes below zero are local failures: -2 means the item is missing,
+                            // -1 means an exception, -3 means the folder could not be created, and -22
+                            // means an empty subtitle. Positive values are ffmpeg exit codes, or 1
+                            // when ffmpeg printed an error line.
+                            next.Error = -2;
+                            next.Active = false;
+                            store.Save();
+                            return;
+                        }
 
-                    Run(next, item);
-                }
-                catch (Exception ex)
-                {
-                    // One bad job must never take the queue down with it.
-                    Console.WriteLine("transcode job " + next.JobId + " failed: " + ex.GetType().Name + " - " + ex.Message);
-                    next.Error = -1;
-                    next.Active = false;
-                    try { store.Save(); } catch (Exception) { }
-                }
+                        // An item that was never probed has no height to pick rungs by.
+                        if (item.Height == 0)
+                        {
+                            Probe.Run(cfg, item);
+                        }
+
+                        // Drop rungs that would only upscale.
+                        var rung = Ladder.Named(next.Quality);
+                        // A copy rung is never dropped here. An item whose height is still unknown (0)
+                        // keeps all of its rungs.
+                        if (rung != null && !rung.Copy && item.Height > 0 && rung.Height > item.Height)
+                        {
+                            lock (gate)
+                            {
+                                // The job is removed rather than marked failed, so the next Ensure
+                                // queues it again.
+                                store.Jobs.RemoveAll(j => j.ItemId == next.ItemId && j.Quality == next.Quality);
+                            }
+                            store.Save();
+                            return;
+                        }
+
+                        Run(next, item);
+                    }
+                    catch (Exception ex)
+                    {
+                        // One bad job must never take the queue down with it.
+                        Console.WriteLine("transcode job " + next.JobId + " failed: " + ex.GetType().Name + " - " + ex.Message);
+                        next.Error = -1;
+                        next.Active = false;
+                        try { store.Save(); } catch (Exception) { }
+                    }
+                }) { IsBackground = true }.Start();
             }
 
             Thread.Sleep(300);
