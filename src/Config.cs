@@ -26,6 +26,8 @@ public class Config {
     public string MovieAgents = "", ShowAgents = "";
     public string RelayUrl = "", RelayAccount = "", RelaySecret = "";
     public string FfmpegPath = "", FfprobePath = "";
+    /// <summary>When set, provider requests for https://host/path go to &lt;MetadataMirror&gt;/host/path.</summary>
+    public string MetadataMirror = "";
 
     // A shipped build bundles a developer key here; these sources carry none.
     private const string BundledTmdbKey = "";

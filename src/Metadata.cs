@@ -16,7 +16,25 @@ internal sealed class Metadata
     private readonly HttpClient http;
     private string tvdbToken = "", tvdbTokenAt = "";   // TVDB v4 logs in per day
     public Metadata(Config cfg, Store store)
-    { this.cfg = cfg; this.store = store; http = new HttpClient(); try { http.Timeout = TimeSpan.FromSeconds(20); } catch { } }
+    {
+        this.cfg = cfg; this.store = store;
+        http = cfg.MetadataMirror != "" ? new HttpClient(new MirrorHandler(cfg.MetadataMirror)) : new HttpClient();
+        try { http.Timeout = TimeSpan.FromSeconds(20); } catch { }
+    }
+
+    // Sends each https://<host>/<path> request to <mirror>/<host>/<path> instead, so the provider
+    // URLs below stay as written.
+    private sealed class MirrorHandler : DelegatingHandler
+    {
+        private readonly string mirror;
+        public MirrorHandler(string mirror) : base(new HttpClientHandler()) { this.mirror = mirror.TrimEnd('/'); }
+        protected override System.Threading.Tasks.Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, System.Threading.CancellationToken ct)
+        {
+            var u = req.RequestUri!;
+            if (u.Scheme == "https") req.RequestUri = new Uri(mirror + "/" + u.Host + u.PathAndQuery);
+            return base.SendAsync(req, ct);
+        }
+    }
 
     // A rescan usually adds a few files to a huge library. Matching the whole
     // library every time that ran made Rescan slower and slower. When the scan
@@ -229,7 +247,7 @@ internal sealed class Metadata
                 string fname = item.Id + "_cast" + n + ".jpg";
                 // A failed portrait download still keeps the cast member, with an empty
                 // ProfilePath.
-                if (SaveArtAs("https://image.tmdb.org/t/p/w185" + prof, fname)) cm.ProfilePath = "/art/" + fname;
+                if (SaveArtAs("https://image.tmdb.org/t/p/w185" + prof, fname)) cm.ProfilePath = "/art/" + Flex.Art.DirFor("cast") + "/" + fname;
             }
             list.Add(cm); n++;
         }
@@ -575,11 +593,11 @@ internal sealed class Metadata
         // path is relative to the art folder.
         if (File.Exists(path)) { e.PosterPath = "episodes/" + e.Id + "_poster.jpg"; return; }
 
-        // The frame we'd take is a third of the way in, so measure the file first.
+        // The frame we'd take is a third of the way in, so measure the file first, with ffprobe.
         double dur = 0;
         try
         {
-            var p = new System.Diagnostics.ProcessStartInfo(ffmpeg);
+            var p = new System.Diagnostics.ProcessStartInfo(Probe.FindTool(cfg, "ffprobe"));
             foreach (string arg in new[] { "-v", "error", "-show_entries", "format=duration",
                          "-of", "default=noprint_wrappers=1:nokey=1", "-i", e.FilePath })
                 p.ArgumentList.Add(arg);

@@ -30,7 +30,7 @@ public sealed class Server : IDisposable {
         Port = FreePort();
         var cfg = new JsonObject {
             ["Port"] = Port, ["FfmpegPath"] = "/usr/bin/ffmpeg", ["FfprobePath"] = "/usr/bin/ffprobe",
-            ["WebDir"] = Path.Combine(Repo, "web"),
+            ["WebDir"] = Path.Combine(Repo, "web"), ["MetadataMirror"] = Stub.Url,
         };
         config?.Invoke(cfg);
         File.WriteAllText(Path.Combine(Data, "config.json"), cfg.ToJsonString());
@@ -121,7 +121,7 @@ public sealed class Server : IDisposable {
         throw new TimeoutException(what);
     }
 
-    private static int FreePort() {
+    public static int FreePort() {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         int p = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -134,6 +134,23 @@ public sealed class Server : IDisposable {
         while (d != null && !Directory.Exists(Path.Combine(d.FullName, "src"))) d = d.Parent;
         return d?.FullName ?? ".";
     }
+}
+
+/// <summary>The stand-in for the outside servers (stubs/), one process for the whole run.</summary>
+public static class Stub {
+    private static readonly Lazy<string> url = new(() => {
+        int port = Server.FreePort();
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "FlexStubs.dll"));
+        psi.ArgumentList.Add(port.ToString());
+        var p = Process.Start(psi)!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { p.Kill(true); } catch (Exception) { } };
+        var u = "http://127.0.0.1:" + port;
+        using var c = new HttpClient();
+        Server.Until(() => c.GetAsync(u + "/relay").Result.StatusCode == HttpStatusCode.NotFound, 30, "stub did not start");
+        return u;
+    });
+    public static string Url => url.Value;
 }
 
 /// <summary>Media made by the machine's ffmpeg for the tests.</summary>
