@@ -74,7 +74,7 @@ internal class Tray
     }
 
     /// <summary>True when something is answering on the configured port.</summary>
-    public bool Running() => Get("/api/status") != "";
+    public bool Running() => Get("/system/info") != "";
 
     /// <summary>Asks the server for an immediate library scan.</summary>
     public bool Scan() => Post("/api/scan").Contains("\"scanning\"");
