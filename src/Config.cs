@@ -72,8 +72,8 @@ public class Config {
         if (s.StartsWith("[")) { int end = s.IndexOf(']'); s = end > 0 ? s.Substring(1, end - 1) : s; }
         else if (!IPAddress.TryParse(s, out _) && s.Count(ch => ch == ':') == 1) s = s.Substring(0, s.IndexOf(':'));
         if (!IPAddress.TryParse(s, out var a)) return false;
-        if (IPAddress.IsLoopback(a)) return true;
         if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
+        if (IPAddress.IsLoopback(a)) return true;
         var b = a.GetAddressBytes();
         if (a.AddressFamily == AddressFamily.InterNetwork)
             return b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168) || (b[0] == 169 && b[1] == 254);
