@@ -102,7 +102,7 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         File.Delete(Path.Combine(f.Movies, "Gone Soon (2005).mp4"));
         s.Post("/api/scan", "{}", s.Owner);
         Server.Until(() => !Titles(Movies()).Contains("Gone Soon"), 60, "removed file still listed");
-        var stored = JsonNode.Parse(File.ReadAllText(Path.Combine(s.Data, "db.json")))!["Movies"]!.AsArray();
+        var stored = s.Db["Movies"]!.AsArray();
         Assert.True(stored.First(m => m!["Title"]!.GetValue<string>() == "Gone Soon")!["Deleted"]!.GetValue<bool>());
     }
 
@@ -125,7 +125,7 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         File.Move(clip, Path.Combine(f.Movies, "Grows Later (2006).mp4"), true);
         s.Post("/api/scan", "{}", s.Owner);
         Server.Until(() => Movie("Grows Later")["height"]!.GetValue<long>() == 360, 60, "changed file never probed again");
-        var stored = JsonNode.Parse(File.ReadAllText(Path.Combine(s.Data, "db.json")))!["Movies"]!.AsArray().First(x => x!["Title"]!.GetValue<string>() == "Grows Later")!;
+        var stored = s.Db["Movies"]!.AsArray().First(x => x!["Title"]!.GetValue<string>() == "Grows Later")!;
         Assert.InRange(stored["DurationMs"]!.GetValue<double>(), 2900, 3200);
         Assert.Equal(new FileInfo(Path.Combine(f.Movies, "Grows Later (2006).mp4")).Length, stored["FileSize"]!.GetValue<long>());
     }
@@ -242,7 +242,7 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         Assert.Equal(200, own.Post("/api/edit", new JsonObject { ["id"] = keep, ["title"] = "Kept", ["year"] = 1999, ["summary"] = "Edited." }, own.Owner).Status);
         var edited = own.Api("/api/movies").AsArray().First(m => m!["id"]!.GetValue<long>() == keep)!;
         Assert.Equal(("Kept", 1999L, "Edited."), (edited["title"]!.GetValue<string>(), edited["year"]!.GetValue<long>(), edited["overview"]!.GetValue<string>()));
-        var db = JsonNode.Parse(File.ReadAllText(Path.Combine(own.Data, "db.json")))!;
+        var db = own.Db;
         Assert.Equal("locked", db["Movies"]!.AsArray().First(m => m!["Id"]!.GetValue<long>() == keep)!["Tags"]!.GetValue<string>());
 
         Assert.Equal("no delete right", own.Post("/api/delete", new JsonObject { ["id"] = drop }, viewer).Json["error"]!.GetValue<string>());
@@ -293,7 +293,7 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         Run("scan");
         Server.Until(() => own.Api("/api/movies").AsArray().Count == 1, 30, "deleted file still listed");
         Assert.Equal("removed 1 item(s) and 0 art ref(s)", Run("optimize-db"));
-        Assert.Single(JsonNode.Parse(File.ReadAllText(Path.Combine(own.Data, "db.json")))!["Movies"]!.AsArray());
+        Assert.Single(own.Db["Movies"]!.AsArray());
     }
 
     [Fact]

@@ -29,7 +29,7 @@ public class MendTests : IClassFixture<MendTests.Shared> {
         s.Api("/api/movies").AsArray().First(m => m!["title"]!.GetValue<string>() == title)!;
 
     private JsonNode StoredMovie(string title) =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(s.Data, "db.json")))!["Movies"]!.AsArray().First(m => m!["Title"]!.GetValue<string>() == title)!;
+        s.Db["Movies"]!.AsArray().First(m => m!["Title"]!.GetValue<string>() == title)!;
 
     private static long Width(byte[] image) {
         var f = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");

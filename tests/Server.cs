@@ -100,6 +100,9 @@ public sealed class Server : IDisposable {
     public Reply Post(string path, string body, string? token = null) => Send(HttpMethod.Post, path, body, token);
     public Reply Post(string path, JsonObject body, string? token = null) => Post(path, body.ToJsonString(), token);
 
+    /// <summary>The store file as the program last saved it.</summary>
+    public JsonNode Db => JsonNode.Parse(File.ReadAllText(Path.Combine(Data, "db.json")))!;
+
     /// <summary>GET as the owner, parsed.</summary>
     public JsonNode Api(string path) => Get(path, Owner).Json;
 
