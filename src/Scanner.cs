@@ -179,11 +179,13 @@ internal class Scanner
                     // Re-parsing runs on every pass even for unchanged files, so changes to the
                     // title parser take effect on the next rescan.
                     var reparse = TitleParser.Parse(name, lib.Type);
-                    if (kEp.Season != reparse.Season || kEp.Episode != reparse.Episode || kEp.EpTitle != reparse.EpTitle)
+                    // A file with no episode title keeps the one already stored (from the
+                    // provider or an NFO).
+                    if (kEp.Season != reparse.Season || kEp.Episode != reparse.Episode || (reparse.EpTitle != "" && kEp.EpTitle != reparse.EpTitle))
                     {
                         kEp.Season = reparse.Season;
                         kEp.Episode = reparse.Episode;
-                        kEp.EpTitle = reparse.EpTitle;
+                        if (reparse.EpTitle != "") kEp.EpTitle = reparse.EpTitle;
                         // One file can add up to three to Updated in a single pass, so Updated
                         // counts field changes, not files.
                         counts.Updated++;

@@ -83,7 +83,7 @@ internal class TitleParser {
     private static long GetYear(string s) {
         // Prefers a year set off by brackets or separators and takes the last one, so
         // "2001.A.Space.Odyssey.1968" gives 1968.
-        MatchCollection M = Regex.Matches(s, @"(?i)[( _.\-]((?:19|20)\d{2})[) _.\-]");
+        MatchCollection M = Regex.Matches(s, @"(?i)(?<=[( _.\-])((?:19|20)\d{2})(?=[) _.\-])");
         if (M.Count == 0) {
             M = Regex.Matches(s, @"\b((?:19|20)\d{2})\b");
             if (M.Count == 0) return 0;

@@ -67,6 +67,18 @@ public class MetadataTests : IClassFixture<MetadataTests.Shared> {
     }
 
     [Fact]
+    public void ProviderEpisodeTitlesOutliveARescan() {
+        var sh = Wait(s, "/api/shows", "name", "Lantern Street", x => x["state"]!.GetValue<int>() == 2);
+        Func<string> first = () => s.Api("/api/show/" + sh["id"])["episodes"]![0]!["title"]!.GetValue<string>();
+        Server.Until(() => first() == "First Light", 90, "episode title never filled");
+        int Passes() => s.Output.Split("] new=").Length;
+        int before = Passes();
+        Assert.Equal(200, s.Post("/api/scan", "{}", s.Owner).Status);
+        Server.Until(() => Passes() >= before + 2, 90, "rescan did not finish");
+        Assert.Equal("First Light", first());
+    }
+
+    [Fact]
     public void LocalAgentTakesTheNfoWhenNoProviderKnowsTheShow() {
         var sh = Wait(s, "/api/shows", "name", "Backyard Diaries", x => x["state"]!.GetValue<int>() == 2);
         Assert.Equal("Home videos of the garden.", sh["overview"]!.GetValue<string>());
