@@ -59,6 +59,9 @@ internal class HttpApi
                 } catch (Exception e) {
                     LastStartError = e.Message;
                     Log.Error($"HTTP start failed on {pref} (attempt {attempt}) - {e.Message}");
+                    // A start that fails part-way (a client connecting at that moment) leaves its
+                    // socket bound until it is finalized; collect it so the retry can bind.
+                    GC.Collect(); GC.WaitForPendingFinalizers();
                     if (attempt < 3) System.Threading.Thread.Sleep(700);
                 }
             }

@@ -49,6 +49,26 @@ public class MendTests : IClassFixture<MendTests.Shared> {
     }
 
     [Fact]
+    public void StartsWhileClientsKeepConnecting() {
+        // Clients knock until the listener's first attempt has failed or succeeded; a failed one
+        // must not keep the retries from binding. Three rounds, since the moment is a race.
+        for (int round = 0; round < 3; round++) {
+            using var own = new Server(start: false);
+            bool settled = false;
+            var knockers = Enumerable.Range(0, 8).Select(_ => new Thread(() => {
+                while (!settled)
+                    try { using var c = new System.Net.Sockets.TcpClient(); c.Connect(System.Net.IPAddress.Loopback, own.Port); } catch (Exception) { }
+            }) { IsBackground = true }).Append(new Thread(() => {
+                while (!settled)
+                    try { settled = Directory.GetFiles(Path.Combine(own.Data, "logs")).Any(f => File.ReadAllText(f) is var t && (t.Contains("HTTP start failed") || t.Contains("listening on"))); } catch (Exception) { }
+            }) { IsBackground = true }).ToList();
+            knockers.ForEach(t => t.Start());
+            own.Start();
+            knockers.ForEach(t => t.Join());
+        }
+    }
+
+    [Fact]
     public void LibraryAddedWhileRunningIsWatched() {
         using var own = new Server();
         var dir = Path.Combine(own.Root, "watched");

@@ -54,7 +54,8 @@ public sealed class Server : IDisposable {
         Proc.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
         Proc.BeginOutputReadLine();
         Proc.BeginErrorReadLine();
-        Until(() => Get("/system/info").Status == 200, 30, "server did not start:\n" + Output);
+        try { Until(() => Get("/system/info").Status == 200, 30, "server did not start"); }
+        catch (TimeoutException) { throw new TimeoutException("server did not start:\n" + Output); }
         var setup = File.ReadAllLines(Path.Combine(Data, "FlexSetup.txt"));
         OwnerPassword = setup.First(l => l.StartsWith("password: "))["password: ".Length..];
         Owner = Login("owner", OwnerPassword);
