@@ -328,7 +328,7 @@ class Api {
                              long providerAccepted=-1){
     if(providerAccepted==1)cfg.ProviderTermsAccepted=DateTime.UtcNow.ToString("yyyy-MM-dd");
     // a TVDB or OMDb key is only taken once the provider terms have been accepted
-    if((tvdb!=""||omdbKey!="") && string.IsNullOrEmpty(cfg.ProviderTermsAccepted)) return false;
+    if((tvdb!=""||!string.IsNullOrEmpty(omdbKey)) && string.IsNullOrEmpty(cfg.ProviderTermsAccepted)) return false;
     if(name!="")cfg.Name=name;
     if(port>0)cfg.Port=(int)port;
     if(tmdb!="")cfg.TMDBKey=tmdb;
@@ -408,7 +408,7 @@ class Api {
     if(string.IsNullOrEmpty(path)){
       try{ foreach(var d in DriveInfo.GetDrives()) if(d.IsReady){ if(!first)s.Append(','); first=false; s.Append("{\"name\":"+Q(d.Name+" ("+(d.VolumeLabel!=""?d.VolumeLabel:d.DriveType.ToString())+")")+",\"path\":"+Q(d.RootDirectory.FullName)+"}"); } }catch{}
     } else {
-      try{ if(Directory.Exists(path)) foreach(var d in Directory.GetDirectories(path)){ if((File.GetAttributes(d)&(FileAttributes.Hidden|FileAttributes.System))!=0)continue; if(!first)s.Append(','); first=false; s.Append("{\"name\":"+Q(Path.GetFileName(d))+",\"path\":"+Q(d)+"}"); } }catch{}
+      try{ if(Directory.Exists(path)) foreach(var d in Directory.GetDirectories(path)){ try{ if((File.GetAttributes(d)&(FileAttributes.Hidden|FileAttributes.System))!=0)continue; }catch{continue;} if(!first)s.Append(','); first=false; s.Append("{\"name\":"+Q(Path.GetFileName(d))+",\"path\":"+Q(d)+"}"); } }catch{}
     }
     return s.Append("]}").ToString();
   }
@@ -589,25 +589,27 @@ class Api {
     store.Save();
     return c.Id;
   }
-  public bool CollectionAddItem(long cid,long itemId){
-    var c=store.Collections.Find(x=>x.Id==cid); if(c==null)return false;
+  // another user's playlist counts as not there
+  static bool Sees(Collection c,UserRec? u)=>c.Kind!="playlist" || c.OwnerUserId==(u!=null?u.Id:"");
+  public bool CollectionAddItem(long cid,long itemId,UserRec? u){
+    var c=store.Collections.Find(x=>x.Id==cid&&Sees(x,u)); if(c==null)return false;
     if(!c.ItemIds.Contains(itemId))c.ItemIds.Add(itemId);
     store.Save();
     return true;
   }
-  public bool CollectionRemoveItem(long cid,long itemId){
-    var c=store.Collections.Find(x=>x.Id==cid); if(c==null)return false;
+  public bool CollectionRemoveItem(long cid,long itemId,UserRec? u){
+    var c=store.Collections.Find(x=>x.Id==cid&&Sees(x,u)); if(c==null)return false;
     c.ItemIds.Remove(itemId);
     store.Save();
     return true;
   }
-  public bool CollectionDelete(long cid){
-    store.Collections.RemoveAll(x=>x.Id==cid);
+  public bool CollectionDelete(long cid,UserRec? u){
+    store.Collections.RemoveAll(x=>x.Id==cid&&Sees(x,u));
     store.Save();
     return true;
   }
-  public string CollectionItemsJson(long cid){
-    var c=store.Collections.Find(x=>x.Id==cid); if(c==null)return "[]";
+  public string CollectionItemsJson(long cid,UserRec? u){
+    var c=store.Collections.Find(x=>x.Id==cid&&Sees(x,u)); if(c==null)return "[]";
     var s=new StringBuilder("[");
     foreach(var id in c.ItemIds){
       var m=store.Movies.Find(x=>x.Id==id&&!x.Deleted);
@@ -679,7 +681,7 @@ class Api {
     if(u.Role!=Role.Admin && !u.AllowDelete)return "{\"error\":\"no delete right\"}";
     MediaBase? it=store.Movies.Find(x=>x.Id==id);
     if(it==null)it=store.Episodes.Find(x=>x.Id==id);
-    if(it==null)return "{\"error\":\"not found\"}";
+    if(it==null||!Allowed(u,it.LibraryId))return "{\"error\":\"not found\"}"; // other users' libraries don't exist for them
     var lib=store.Libraries.Find(l=>l.Id==it.LibraryId);
     if(lib==null)return "{\"error\":\"no library\"}";
     var full=Path.GetFullPath(it.FilePath);

@@ -196,7 +196,7 @@ internal class HttpApi
         }
 
         // Everything below requires a user (or the LAN trust level)
-        if (path.StartsWith("/api/") && path != "/api/identity" || path.StartsWith("/video/")
+        if (path.StartsWith("/api/") && path != "/api/identity" || path.StartsWith("/video/") || path.StartsWith("/thumb/")
             || (path.StartsWith("/art/") && !path.StartsWith("/art/users/")) || path == "/auth/create") {
             if (user == null && !lanOpen) { WriteJson(ctx, "{\"error\":\"auth required\"}", 401); return; }
         }
@@ -269,20 +269,20 @@ internal class HttpApi
         }
         if (path == "/api/collections/item" && req.HttpMethod == "POST") {
             var b = ParseBody(ReadBody(req));
-            var ok = api.CollectionAddItem(NumJ(b, "collectionId"), NumJ(b, "itemId"));
+            var ok = api.CollectionAddItem(NumJ(b, "collectionId"), NumJ(b, "itemId"), user);
             WriteJson(ctx, ok ? "{\"ok\":1}" : "{\"error\":\"not found\"}", ok ? 200 : 404); return;
         }
         if (path == "/api/collections/item" && req.HttpMethod == "DELETE") {
             var b = ParseBody(ReadBody(req));
-            var ok = api.CollectionRemoveItem(NumJ(b, "collectionId"), NumJ(b, "itemId"));
+            var ok = api.CollectionRemoveItem(NumJ(b, "collectionId"), NumJ(b, "itemId"), user);
             WriteJson(ctx, ok ? "{\"ok\":1}" : "{\"error\":\"not found\"}", ok ? 200 : 404); return;
         }
         if (path == "/api/collections/delete" && req.HttpMethod == "POST") {
-            var b = ParseBody(ReadBody(req)); api.CollectionDelete(NumJ(b, "id")); WriteJson(ctx, "{\"ok\":1}"); return;
+            var b = ParseBody(ReadBody(req)); api.CollectionDelete(NumJ(b, "id"), user); WriteJson(ctx, "{\"ok\":1}"); return;
         }
         if (path.StartsWith("/api/collections/") && req.HttpMethod == "GET") {
             if (!long.TryParse(path.Substring("/api/collections/".Length), out long cid)) { WriteJson(ctx, "[]"); return; }
-            WriteJson(ctx, api.CollectionItemsJson(cid)); return;
+            WriteJson(ctx, api.CollectionItemsJson(cid, user)); return;
         }
         // Per-user "play next" queue.
         if (path == "/api/upnext" && req.HttpMethod == "GET") { WriteJson(ctx, api.UpNextJson(user)); return; }
@@ -412,8 +412,8 @@ internal class HttpApi
             var u = auth.FindUser(uid); if (u == null) { WriteJson(ctx, "{\"error\":\"not found\"}", 404); return; }
             var b = ParseBody(ReadBody(req));
             var nm = Str(b, "name"); if (nm != "") u.Name = nm;
-            var kb = NumJ(b, "maxKbps"); if (kb >= 0) u.MaxBitrateKbps = kb;
-            var ad = NumJ(b, "allowDelete"); if (ad >= 0) u.AllowDelete = ad == 1;
+            var kb = HasJ(b, "maxKbps") ? NumJ(b, "maxKbps") : -1; if (kb >= 0) u.MaxBitrateKbps = kb;
+            var ad = HasJ(b, "allowDelete") ? NumJ(b, "allowDelete") : -1; if (ad >= 0) u.AllowDelete = ad == 1;
             var pin = Str(b, "pin"); if (pin != "") auth.SetPin(u, pin);
             store.Save(); WriteJson(ctx, "{\"ok\":1}"); return;
         }
@@ -509,8 +509,9 @@ internal class HttpApi
         if (wd == "" || !System.IO.Directory.Exists(wd)) return "";
         if (path != "/index.html" && !path.StartsWith("/app/")) return "";
         var rel = path == "/index.html" ? "index.html" : path.Substring(5); // strip "/app/"
-        var full = System.IO.Path.Combine(wd, rel);
-        if (!System.IO.File.Exists(full)) return "";
+        var full = System.IO.Path.GetFullPath(System.IO.Path.Combine(wd, rel));
+        var root = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(wd)) + System.IO.Path.DirectorySeparatorChar;
+        if (!full.StartsWith(root, StringComparison.Ordinal) || !System.IO.File.Exists(full)) return "";
         return full;
     }
 

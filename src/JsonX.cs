@@ -59,7 +59,8 @@ internal static class JsonX
             if (!long.TryParse(e.GetString().Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out long lv)) return 0;
             return lv;
         }
-        if (e.ValueKind == JsonValueKind.Number) return e.GetInt64();
+        // A number with a fraction or outside the long range gives 0, as an unparsable string does.
+        if (e.ValueKind == JsonValueKind.Number) return e.TryGetInt64(out long nv) ? nv : 0;
         return 0;
     }
 

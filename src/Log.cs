@@ -42,6 +42,8 @@ internal static class Log
             Array.Sort(files); // date-named, oldest first
             if (files.Length > KEEP_DAYS)
                 for (int i = 0; i < files.Length - KEEP_DAYS; i++) { try { File.Delete(files[i]); } catch { } }
+            // A day's rolled-over ".log.1" part goes with that day's log.
+            foreach (string f in Directory.GetFiles(_dir, "flex-*.log.1")) if (!File.Exists(f[..^2])) { try { File.Delete(f); } catch { } }
         }
         catch { }
     }

@@ -68,6 +68,10 @@ public class AccountTests : IClassFixture<AccountTests.Shared> {
         Assert.Equal("anna", anna["name"]!.GetValue<string>());
         Assert.Equal(2000, anna["maxKbps"]!.GetValue<long>());
         Assert.Equal(1, anna["allowDelete"]!.GetValue<int>());
+        // Fields left out of an update keep their values.
+        s.Send(HttpMethod.Put, "/api/users/" + annId, "{\"name\":\"annie\"}", s.Owner);
+        var annie = s.Api("/api/users").AsArray().First(u => u!["id"]!.GetValue<string>() == annId)!;
+        Assert.Equal(("annie", 2000L, 1), (annie["name"]!.GetValue<string>(), annie["maxKbps"]!.GetValue<long>(), annie["allowDelete"]!.GetValue<int>()));
 
         Assert.Equal(200, s.Send(HttpMethod.Delete, "/api/users/" + kidId, null, s.Owner).Status);
         Assert.DoesNotContain(s.Api("/api/users").AsArray(), u => u!["id"]!.GetValue<string>() == kidId);

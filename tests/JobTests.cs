@@ -63,7 +63,7 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         Assert.Equal("{\"server\":\"Flex\",\"api\":1}", s.Get("/system/info").Body);
         var bw = s.Get("/system/bandwidth");
         Assert.Equal(512 * 1024, bw.Bytes.Length);
-        foreach (var p in new[] { "/api/movies", "/api/status", "/video/1/master.m3u8" }) Assert.Equal(401, s.Get(p).Status);
+        foreach (var p in new[] { "/api/movies", "/api/status", "/video/1/master.m3u8", "/thumb/1/1000" }) Assert.Equal(401, s.Get(p).Status);
         using var lan = new Server(c => c["AllowUnauthLAN"] = true);
         Assert.Equal(200, lan.Get("/api/movies").Status);
         Assert.Equal("admin only", lan.Get("/api/users").Json["error"]!.GetValue<string>());
@@ -214,6 +214,12 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         Assert.Contains(pl, s.Api("/api/collections?kind=playlist").AsArray().Select(x => x!["id"]!.GetValue<long>()));
         Assert.DoesNotContain(pl, s.Get("/api/collections", other).Json.AsArray().Select(x => x!["id"]!.GetValue<long>()));
         Assert.Contains(coll, s.Get("/api/collections", other).Json.AsArray().Select(x => x!["id"]!.GetValue<long>()));
+        // Another user's playlist is not there for them: not read, changed or deleted.
+        s.Post("/api/collections/item", new JsonObject { ["collectionId"] = pl, ["itemId"] = harbor }, s.Owner);
+        Assert.Equal("[]", s.Get("/api/collections/" + pl, other).Body);
+        Assert.Equal(404, s.Post("/api/collections/item", new JsonObject { ["collectionId"] = pl, ["itemId"] = paper }, other).Status);
+        s.Post("/api/collections/delete", new JsonObject { ["id"] = pl }, other);
+        Assert.Equal(new[] { harbor }, s.Api("/api/collections/" + pl).AsArray().Select(x => x!["id"]!.GetValue<long>()));
         s.Post("/api/collections/delete", new JsonObject { ["id"] = coll }, s.Owner);
         Assert.DoesNotContain(coll, s.Api("/api/collections").AsArray().Select(x => x!["id"]!.GetValue<long>()));
 
@@ -232,10 +238,14 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         var dir = Path.Combine(own.Root, "m");
         Media.Clip(Path.Combine(dir, "Keep Me (2001).mp4"), 1, 240);
         Media.Clip(Path.Combine(dir, "Drop Me (2002).mp4"), 1, 240);
-        own.AddLibrary(dir, 0);
+        var elsewhere = Path.Combine(own.Root, "o");
+        Media.Clip(Path.Combine(elsewhere, "Hidden Away (2003).mp4"), 1, 240);
+        long lib = own.AddLibrary(dir, 0);
+        own.AddLibrary(elsewhere, 0);
         long Id(string t) => own.Api("/api/movies").AsArray().First(m => m!["title"]!.GetValue<string>() == t)!["id"]!.GetValue<long>();
-        long keep = Id("Keep Me"), drop = Id("Drop Me");
+        long keep = Id("Keep Me"), drop = Id("Drop Me"), hidden = Id("Hidden Away");
         own.Post("/api/users", new JsonObject { ["name"] = "viewer", ["password"] = "pw-v" }, own.Owner);
+        own.Post("/api/users", new JsonObject { ["name"] = "remover", ["password"] = "pw-r", ["allowDelete"] = 1 }, own.Owner);
         string viewer = own.Login("viewer", "pw-v");
 
         Assert.Equal(403, own.Post("/api/edit", new JsonObject { ["id"] = keep, ["title"] = "Hacked" }, viewer).Status);
@@ -254,10 +264,15 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         var outside = Media.Clip(Path.Combine(own.Root, "Elsewhere.mp4"), 1, 240);
         own.Stop();
         var text = File.ReadAllText(Path.Combine(own.Data, "db.json")).Replace(Path.Combine(dir, "Keep Me (2001).mp4"), outside);
-        File.WriteAllText(Path.Combine(own.Data, "db.json"), text);
+        // The remover keeps the delete right but may see only the first library.
+        var edit = JsonNode.Parse(text)!;
+        edit["Users"]!.AsArray().First(u => u!["Name"]!.GetValue<string>() == "remover")!["LibraryIds"] = new JsonArray(lib);
+        File.WriteAllText(Path.Combine(own.Data, "db.json"), edit.ToJsonString());
         own.Start();
         Assert.Equal("outside library", own.Post("/api/delete", new JsonObject { ["id"] = keep }, own.Owner).Json["error"]!.GetValue<string>());
         Assert.True(File.Exists(outside));
+        Assert.Equal("not found", own.Post("/api/delete", new JsonObject { ["id"] = hidden }, own.Login("remover", "pw-r")).Json["error"]!.GetValue<string>());
+        Assert.True(File.Exists(Path.Combine(elsewhere, "Hidden Away (2003).mp4")));
     }
 
     [Fact]
