@@ -75,13 +75,14 @@ namespace Flex
                     CreateNoWindow = true
                 };
                 using var p = Process.Start(psi);
-                // Stderr is drained before waiting so a chatty encoder cannot fill the pipe and
-                // stall; ReadToEnd returns only once ffmpeg closes stderr.
-                string err = p.StandardError.ReadToEnd();
+                // Stderr is drained in the background so a chatty encoder cannot fill the pipe and
+                // stall, and a stalled one is still met by the 15-second wait.
+                var errRead = p.StandardError.ReadToEndAsync();
                 p.WaitForExit(15000);
                 // Kill takes the whole process tree; a kill failure is ignored because the result
                 // is reported as a timeout either way.
                 if (!p.HasExited) { try { p.Kill(true); } catch { } return "timed out"; }
+                string err = errRead.Result;
                 if (p.ExitCode == 0) return "";
                 // A failing exit with blank stderr still yields a non-empty note, so Works and
                 // Note never disagree.

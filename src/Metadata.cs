@@ -603,8 +603,10 @@ internal sealed class Metadata
                 p.ArgumentList.Add(arg);
             p.RedirectStandardOutput = true; p.UseShellExecute = false; p.CreateNoWindow = true;
             using var pr = System.Diagnostics.Process.Start(p);
-            string txt = pr.StandardOutput.ReadToEnd();
-            pr.WaitForExit(5000);
+            var txtRead = pr.StandardOutput.ReadToEndAsync();
+            // A measure still running after 5 seconds is killed and no frame is taken.
+            if (!pr.WaitForExit(5000)) { try { pr.Kill(true); } catch { } return; }
+            string txt = txtRead.Result;
             // Output is parsed with the invariant culture because the tool prints a dot decimal
             // regardless of system locale.
             if (double.TryParse(txt.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d)) dur = d;
@@ -626,7 +628,7 @@ internal sealed class Metadata
                 psi.ArgumentList.Add(arg);
             psi.RedirectStandardError = true; psi.UseShellExecute = false; psi.CreateNoWindow = true;
             using var proc = System.Diagnostics.Process.Start(psi);
-            proc.StandardError.ReadToEnd();
+            proc.StandardError.ReadToEndAsync(); // drained in the background, so the wait below can time out
             proc.WaitForExit(20000);
             // A grab still running after 20 seconds is killed with its child tree and no poster is
             // set; the next pass will try again.

@@ -60,14 +60,14 @@ internal class Probe {
         };
         try {
             using var p = Process.Start(psi)!;
-            // stdout is read to the end before stderr; if ffprobe filled the stderr pipe first,
-            // this could block, and -v quiet keeps stderr small.
-            string json = p.StandardOutput.ReadToEnd();
-            string stderr = p.StandardError.ReadToEnd();
-            // After ReadToEnd the process has usually exited already, so the 30-second wait mostly
-            // guards against a hang on close. Output without "streams" counts as a failure even
-            // when the exit code is 0.
-            if (!p.WaitForExit(30000) || p.ExitCode != 0 || json.Trim().Length < 2 || !json.Contains("\"streams\"")) {
+            // Both pipes are drained in the background, so an ffprobe that stalls on a slow or
+            // broken file is killed at the 30-second wait and the probe fails.
+            var jsonRead = p.StandardOutput.ReadToEndAsync();
+            var errRead = p.StandardError.ReadToEndAsync();
+            if (!p.WaitForExit(30000)) { try { p.Kill(true); } catch { } }
+            string json = jsonRead.Result, stderr = errRead.Result;
+            // Output without "streams" counts as a failure even when the exit code is 0.
+            if (!p.HasExited || p.ExitCode != 0 || json.Trim().Length < 2 || !json.Contains("\"streams\"")) {
                 Log.Info("ffprobe failed for " + item.FilePath + " (exit=" + p.ExitCode + ", err=" + stderr + ", output=" + json.Substring(0, Math.Min(120, json.Length)) + ")");
                 return false;
             }
@@ -109,7 +109,9 @@ internal class Probe {
         // duplicates.
         item.AudioTracks.Clear();
         item.SubtitleTracks.Clear();
-        var doc = JsonDocument.Parse(json);
+        // The codecs are cleared too, so a replaced file does not keep the old ones.
+        item.VideoCodec = ""; item.AudioCodec = "";
+        using var doc = JsonDocument.Parse(json);
         var root = JsonX.AsObject(JsonX.RootOf(doc));
         double duration = 0;
         long bitrate = 0;
@@ -121,8 +123,7 @@ internal class Probe {
                 string lang = NestedStr(o, "tags", "language");
                 string trackTitle = NestedStr(o, "tags", "title");
                 string dispStr = Str(o, "disposition");
-                // Only the first video stream is used. A codec left from an earlier probe is kept,
-                // because VideoCodec is not cleared here.
+                // Only the first video stream is used.
                 if (ct == "video" && item.VideoCodec == "") {
                     item.VideoCodec = Str(o, "codec_name");
                     long w = Num(o, "width"), h = Num(o, "height");

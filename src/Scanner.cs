@@ -38,6 +38,8 @@ internal class Scanner
                 var timer = new System.Timers.Timer(5000) { AutoReset = false };
                 // The rescan runs on a thread-pool thread from the timer, not the caller's thread.
                 timer.Elapsed += (_, __) => rescan(lib);
+                // The timer goes with its watcher, so a pending rescan does not fire after UnwatchAll.
+                w.Disposed += (_, __) => timer.Dispose();
                 Action bump = () => { timer.Stop(); timer.Start(); };
                 w.Created += (_, __) => bump();
                 w.Changed += (_, __) => bump();
@@ -53,8 +55,7 @@ internal class Scanner
     /// <summary>Stop watching everything - call before dropping the store reference.</summary>
     public static void UnwatchAll()
     {
-        // The debounce timers are not held here; only the watchers are disposed, which stops new
-        // events from restarting them.
+        // Disposing a watcher also disposes its debounce timer.
         foreach (var w in _watchers.Values) { try { w.Dispose(); } catch { } }
         _watchers.Clear();
     }
@@ -86,14 +87,15 @@ internal class Scanner
             return counts;
         }
         Log.Info($"scan: START library {lib.Id} type={lib.Type} path={lib.Path}");
-        var found = new HashSet<string>();
+        var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Existing media, flattened from movies and episodes so we can match by path
         // regardless of type.
         var existing = new Dictionary<string, MediaBase>(StringComparer.OrdinalIgnoreCase);
         // Keys ignore case, so two paths differing only in case map to one entry and the later one
-        // wins.
-        foreach (var m in store.Movies) if (!m.Deleted) existing[m.FilePath] = m;
-        foreach (var e in store.Episodes) if (!e.Deleted) existing[e.FilePath] = e;
+        // wins. A record this library soft-deleted is kept under its path unless a live one holds
+        // it, so a returning file is revived rather than added again.
+        foreach (var m in store.Movies) if (!m.Deleted || (m.LibraryId == lib.Id && !existing.ContainsKey(m.FilePath))) existing[m.FilePath] = m;
+        foreach (var e in store.Episodes) if (!e.Deleted || (e.LibraryId == lib.Id && !existing.ContainsKey(e.FilePath))) existing[e.FilePath] = e;
 
         // Existing shows for this library, keyed by name, so a rescan reuses a show
         // instead of creating a duplicate for every episode it finds.
@@ -241,7 +243,8 @@ internal class Scanner
                 }
                 // The episode reparse above has already run, so an unchanged file can still count
                 // as updated.
-                if (k.FileSize == size && k.MTimeMs == mtime)
+                // A returning file is never unchanged: it is revived and probed below.
+                if (k.FileSize == size && k.MTimeMs == mtime && !k.Deleted)
                 {
                     // Unchanged - but backfill art once for setups that add a sidecar
                     // image after the fact.
@@ -257,9 +260,10 @@ internal class Scanner
                 k.FileSize = size;
                 k.MTimeMs = mtime;
                 k.Deleted = false;
-                // Probe results are cleared so the changed file is probed again; audio tracks are
-                // left as they are, so the probe below only runs if they were empty.
+                // Probe results and audio tracks are cleared so the probe below runs on the changed
+                // file.
                 k.DurationMs = 0; k.Width = 0; k.Height = 0; k.VideoCodec = ""; k.AudioCodec = ""; k.Container = ""; k.DirectPlayable = false;
+                k.AudioTracks.Clear();
                 k.BitrateKbps = 0;   // file changed: invalidate the size-derived estimate too
                 counts.Updated++;
                 counts.Touched.Add(k.Id);
@@ -405,6 +409,10 @@ internal class Scanner
         foreach (var e in store.Episodes)
             if (e.LibraryId == lib.Id && !e.Deleted && !found.Contains(e.FilePath))
             { e.Deleted = true; counts.Removed++; }
+        // A deleted show that has a live episode again (new or returning files) is revived.
+        foreach (var s in store.Shows)
+            if (s.LibraryId == lib.Id && s.Deleted && store.Episodes.Any(e => e.ShowId == s.Id && e.LibraryId == lib.Id && !e.Deleted))
+                s.Deleted = false;
         // Shows are marked deleted once they have no live episode in this library, including shows
         // just created this pass if their episodes were dropped.
         foreach (var s in store.Shows)

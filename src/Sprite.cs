@@ -41,9 +41,9 @@ internal static class Sprite {
                     CreateNoWindow = true,
                 };
                 using var p = System.Diagnostics.Process.Start(psi)!;
-                // stderr is drained before waiting so a chatty ffmpeg cannot block on a full pipe
-                // and hit the 20-second timeout.
-                p.StandardError.ReadToEnd();
+                // stderr is drained in the background so a chatty ffmpeg cannot block on a full pipe,
+                // and a stalled one is still killed at the 20-second timeout.
+                p.StandardError.ReadToEndAsync();
                 p.WaitForExit(20000);
                 if (!p.HasExited) { try { p.Kill(true); } catch {} return ""; }
                 string tmp = outPath + ".tmp.jpg";

@@ -28,7 +28,7 @@ internal class TitleParser {
         "batch pack part movie movies films film episode episodes episodepart volume part1 part2 " +
         "complete series show seasons season episodes collection boxset bonus " +
         "dvd dvd5 dvd9 dvdr dvdrip dvdrip dvdscr scr dvdscr rarbg rbg yify yts eztv hdtv hdrip brrip bdrip webdl webrip web-dl " +
-        "bcbe hc new hd v2 v3 int ext galaxy galax bokutox pxg evo e vo aegisub lion king smokie rarbg 800mb 900mb 700mb 400mb 300mb 1gb 2gb 4gb mb gb " +
+        "bcbe hc hd v2 v3 int ext galaxy galax bokutox pxg evo e vo aegisub smokie rarbg 800mb 900mb 700mb 400mb 300mb 1gb 2gb 4gb mb gb " +
         "ac3-evo ac3-x264 x264-ac3 x264-galaxy x264-yify x264-rarbg x265-hevc dvdrip-x264 dvdrip-ac3 hdrip-ac3 brrip-x264 web-dl-x264 " +
         "eng engsubs en subbed multi dual complete extended uncut amzn nf hulu dsnp hmax atvp pcok stv crav netflix amazon repack proper internal limited " +
         "ddc remastered restored 720p-web-dl 1080p-web-dl 2160p-web-dl hq hive cm8 tgx fxg fxm etrg manning galaxyrg fxg").Split(' '));
@@ -122,15 +122,16 @@ internal class TitleParser {
             }
         }
 
-        // Matches "S01E02" and also a bare "S01"; without an E part the next number after it is
-        // taken as the episode, and none at all marks a season pack with episode 0.
+        // Matches "S01E02" and also a bare "S01"; without an E part the next standalone number of
+        // up to three digits after it (not a resolution or size such as 1080p or 700 MB) is taken
+        // as the episode, and none at all marks a season pack with episode 0.
         dm = Regex.Match(baseName, @"(?i)\bs(\d{1,2})[ _.\-x]*([e](\d{1,3}))?");
         if (dm.Success) {
             r.Show = true;
             r.Season = long.Parse(dm.Groups[1].Value);
             if (dm.Groups[2].Success) r.Episode = long.Parse(dm.Groups[2].Value.Substring(1));
             else {
-                Match nn = Regex.Match(baseName.Substring(dm.Index + dm.Length), @"(\d{1,3})");
+                Match nn = Regex.Match(baseName.Substring(dm.Index + dm.Length), @"(?i)\b(\d{1,3})\b(?!\s?[mg]b)");
                 if (nn.Success) r.Episode = long.Parse(nn.Groups[1].Value);
                 else { r.SeasonPack = true; r.Episode = 0; }
             }

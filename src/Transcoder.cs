@@ -78,7 +78,7 @@ class Transcoder
         foreach (var st in i.SubtitleTracks) { valid.Add("subtitle-" + st.Index); }
 
         // Drop idle jobs for rungs and tracks this item no longer offers.
-        store.Jobs.RemoveAll(j => j.ItemId == itemId && !j.Active && !valid.Contains(j.Quality));
+        lock (gate) { store.Jobs.RemoveAll(j => j.ItemId == itemId && !j.Active && !valid.Contains(j.Quality)); }
 
         lock (gate)
         {
@@ -188,7 +188,8 @@ class Transcoder
     /// </summary>
     private void Loop()
     {
-        while (!stop)
+        // A loop that Stop or Resume has replaced ends at its next pass.
+        while (!stop && worker == Thread.CurrentThread)
         {
             QueueJob? next = null;
 
@@ -358,7 +359,7 @@ class Transcoder
 
         try
         {
-            var p = Process.Start(ps);
+            using var p = Process.Start(ps);
             // Registered right away so that Stop can kill this ffmpeg even mid-read.
             TrackProcess(p);
 
@@ -422,7 +423,7 @@ class Transcoder
 
         try
         {
-            var p = Process.Start(ps);
+            using var p = Process.Start(ps);
             TrackProcess(p);
 
             StreamReader err = p.StandardError;
@@ -472,7 +473,7 @@ class Transcoder
 
         try
         {
-            var p = Process.Start(ps);
+            using var p = Process.Start(ps);
             TrackProcess(p);
 
             StreamReader err = p.StandardError;
@@ -707,7 +708,7 @@ class Transcoder
     {
         stop = true;
         KillAllOrphans();
-        // The old thread may still be inside Run. It sees stop only after the current job returns.
+        // The old loop ends at its next pass; running jobs were killed above.
         worker = null;
     }
 

@@ -99,11 +99,19 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         Assert.Equal("Plot from the nfo.", nfo["overview"]!.GetValue<string>());
         Assert.Equal(200, s.Get(nfo["poster"]!.GetValue<string>(), s.Owner).Status);
 
-        File.Delete(Path.Combine(f.Movies, "Gone Soon (2005).mp4"));
+        string gone = Path.Combine(f.Movies, "Gone Soon (2005).mp4"), aside = Path.Combine(s.Root, "gone.mp4");
+        long goneId = Movie("Gone Soon")["id"]!.GetValue<long>();
+        File.Move(gone, aside);
         s.Post("/api/scan", "{}", s.Owner);
         Server.Until(() => !Titles(Movies()).Contains("Gone Soon"), 60, "removed file still listed");
         var stored = s.Db["Movies"]!.AsArray();
         Assert.True(stored.First(m => m!["Title"]!.GetValue<string>() == "Gone Soon")!["Deleted"]!.GetValue<bool>());
+        // The file comes back: its record is revived, not added a second time.
+        File.Move(aside, gone);
+        s.Post("/api/scan", "{}", s.Owner);
+        Server.Until(() => Titles(Movies()).Contains("Gone Soon"), 60, "returned file not listed");
+        Assert.Equal(goneId, Movie("Gone Soon")["id"]!.GetValue<long>());
+        Assert.Single(s.Db["Movies"]!.AsArray(), m => m!["Title"]!.GetValue<string>() == "Gone Soon");
     }
 
     [Fact]
@@ -113,21 +121,39 @@ public class JobTests : IClassFixture<JobTests.Shared> {
         Assert.Equal(new[] { (1L, 1L), (1L, 2L) }, Eps("Lantern Street").Select(e => (e!["s"]!.GetValue<long>(), e["e"]!.GetValue<long>())));
         Assert.Equal((1L, 2L), Eps("Coast Guard").Select(e => (e!["s"]!.GetValue<long>(), e["e"]!.GetValue<long>())).Single());
         Assert.Equal((2L, 3L), Eps("Quiet Rooms").Select(e => (e!["s"]!.GetValue<long>(), e["e"]!.GetValue<long>())).Single());
+
+        // A show whose only episode went away comes back with it, as the same show.
+        string hall = Path.Combine(f.Tv, "Quiet Rooms", "Season 2", "S02E03 - Hall.mp4"), aside = Path.Combine(s.Root, "hall.mp4");
+        long quiet = Show("Quiet Rooms")["id"]!.GetValue<long>();
+        File.Move(hall, aside);
+        s.Post("/api/scan", "{}", s.Owner);
+        Server.Until(() => !Titles(s.Api("/api/shows").AsArray(), "name").Contains("Quiet Rooms"), 60, "show with no episode still listed");
+        File.Move(aside, hall);
+        s.Post("/api/scan", "{}", s.Owner);
+        Server.Until(() => Titles(s.Api("/api/shows").AsArray(), "name").Contains("Quiet Rooms"), 60, "returning show not listed");
+        Assert.Equal(quiet, Show("Quiet Rooms")["id"]!.GetValue<long>());
+        Assert.Single(Eps("Quiet Rooms"));
     }
 
     [Fact]
-    public void BackgroundProbeFillsAChangedFile() {
-        var m = Movie("Grows Later");
+    public void ScanProbesAChangedFileAgain() {
+        using var own = new Server(c => c["Scanner"] = false);
+        var file = Media.Clip(Path.Combine(own.Root, "m", "Grows Later (2006).mp4"), 1, 240);
+        long lib = own.AddLibrary(Path.GetDirectoryName(file)!, 0);
+        JsonNode Grows() => own.Api("/api/movies")[0]!;
+        long LastScan() => own.Api("/api/libraries").AsArray().First(l => l!["id"]!.GetValue<long>() == lib)!["lastScan"]!.GetValue<long>();
+        var m = Grows();
         Assert.Equal(240, m["height"]!.GetValue<long>());
         Assert.Equal("h264", m["vcodec"]!.GetValue<string>());
         Assert.Equal(1, m["direct"]!.GetValue<int>());
-        var clip = Media.Clip(Path.Combine(s.Root, "bigger.mp4"), 3, 360);
-        File.Move(clip, Path.Combine(f.Movies, "Grows Later (2006).mp4"), true);
-        s.Post("/api/scan", "{}", s.Owner);
-        Server.Until(() => Movie("Grows Later")["height"]!.GetValue<long>() == 360, 60, "changed file never probed again");
-        var stored = s.Db["Movies"]!.AsArray().First(x => x!["Title"]!.GetValue<string>() == "Grows Later")!;
-        Assert.InRange(stored["DurationMs"]!.GetValue<double>(), 2900, 3200);
-        Assert.Equal(new FileInfo(Path.Combine(f.Movies, "Grows Later (2006).mp4")).Length, stored["FileSize"]!.GetValue<long>());
+        var clip = Media.Clip(Path.Combine(own.Root, "bigger.mp4"), 3, 360);
+        File.Move(clip, file, true);
+        long before = LastScan();
+        own.Post("/api/scan", "{}", own.Owner);
+        Server.Until(() => LastScan() > before, 60, "rescan did not finish");
+        Assert.Equal(360, Grows()["height"]!.GetValue<long>()); // probed by the scan itself, not left for later
+        Server.Until(() => own.Db["Movies"]![0]!["FileSize"]!.GetValue<long>() == new FileInfo(file).Length, 30, "changed file not stored");
+        Assert.InRange(own.Db["Movies"]![0]!["DurationMs"]!.GetValue<double>(), 2900, 3200);
     }
 
     [Fact]

@@ -100,6 +100,33 @@ public class MendTests : IClassFixture<MendTests.Shared> {
     }
 
     [Fact]
+    public async Task StalledFfmpegIsKilledAtItsTimeouts() {
+        // An ffmpeg that never ends, but for two encoders it refuses at once: the encoder test, the
+        // seek frame and the episode frame each give up at their own timeout.
+        using var own = new Server(c => c["TMDBKey"] = "stub-key", start: false);
+        var fake = Path.Combine(own.Root, "ffmpeg");
+        File.WriteAllText(fake, "#!/bin/sh\ncase \"$*\" in *h264_qsv*|*h264_amf*) exit 1;; esac\nexec sleep 600\n");
+        Media.Run("/bin/chmod", new[] { "+x", fake });
+        var config = Path.Combine(own.Data, "config.json");
+        var cfg = JsonNode.Parse(File.ReadAllText(config))!;
+        cfg["FfmpegPath"] = fake;
+        File.WriteAllText(config, cfg.ToJsonString());
+        var tv = Path.Combine(own.Root, "tv");
+        Media.Clip(Path.Combine(tv, "Lantern Street", "Season 1", "Lantern Street S01E02.mp4"), 2, 240); // no still: a frame is grabbed
+        own.Start();
+        own.AddLibrary(tv, 1);
+        Server.Until(() => own.Output.Contains("] new="), 30, "scan printed nothing");
+        int passes = own.Output.Split("] new=").Length;
+        var ep = own.Api("/api/show/" + own.Api("/api/shows")[0]!["id"])["episodes"]![0]!["id"]!.GetValue<long>();
+        var encoders = Task.Run(() => own.Api("/api/transcoder?probe=1"));
+        var frame = Task.Run(() => own.Get("/thumb/" + ep + "/1000", own.Owner).Status);
+        own.Post("/api/scan", "{}", own.Owner); // waits for the matching pass and its frame grab
+        Server.Until(() => own.Output.Split("] new=").Length > passes, 60, "matching never let the next scan run");
+        Assert.Equal(404, await frame);
+        Assert.Equal(new[] { "timed out", "encoder failed", "encoder failed" }, (await encoders)["options"]!.AsArray().Select(o => o!["note"]!.GetValue<string>()));
+    }
+
+    [Fact]
     public void ArtInATypedFolderIsResized() {
         Directory.CreateDirectory(Path.Combine(s.Data, "art", "posters"));
         File.WriteAllBytes(Path.Combine(s.Data, "art", "posters", "9191_poster.jpg"), AccountTests.Jpeg());
