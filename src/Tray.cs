@@ -104,7 +104,7 @@ internal class Tray
                 UseShellExecute = true,
             };
 
-            var p = Process.Start(ps);
+            using var p = Process.Start(ps);
             // Polls 40 times at 250 ms, which is about ten seconds. It returns early if the child
             // exits.
             for (int i = 0; i < 40; i++)

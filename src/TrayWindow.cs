@@ -208,7 +208,9 @@ class TrayWindow
             if (startItem != null) startItem.Enabled = !running;
             if (stopItem != null) stopItem.Enabled = running;
             icon.Text = running ? "Flex Server - listening" : "Flex Server - stopped";
+            var old = icon.Icon;
             icon.Icon = TrayIcon();
+            old?.Dispose(); // a fresh icon each time, so the one it replaces is released
         }
 
         private void OpenWebUi()
@@ -302,13 +304,14 @@ class TrayWindow
             Log.Info("tray: " + text);
         }
 
-        protected void OnClosed()
+        protected override void OnFormClosed(FormClosedEventArgs e)
         {
             if (icon != null)
             {
                 icon.Visible = false;
                 icon.Dispose();
             }
+            base.OnFormClosed(e);
         }
     }
 }
