@@ -77,11 +77,11 @@ class Transcoder
         foreach (var at in i.AudioTracks) { valid.Add("audio-" + at.Index); }
         foreach (var st in i.SubtitleTracks) { valid.Add("subtitle-" + st.Index); }
 
-        // Drop idle jobs for rungs and tracks this item no longer offers.
-        lock (gate) { store.Jobs.RemoveAll(j => j.ItemId == itemId && !j.Active && !valid.Contains(j.Quality)); }
-
         lock (gate)
         {
+            // Drop idle jobs for rungs and tracks this item no longer offers.
+            store.Jobs.RemoveAll(j => j.ItemId == itemId && !j.Active && !valid.Contains(j.Quality));
+
             foreach (var r in rungs)
             {
                 if (!Has(itemId, r.Name))
