@@ -575,7 +575,7 @@ class Api {
     var s=new StringBuilder("[");
     foreach(var c in store.Collections){
       if(kind!="" && c.Kind!=kind)continue;
-      if(c.Kind=="playlist" && c.OwnerUserId!=(u!=null?u.Id:""))continue; // playlists are private to their owner
+      if(!Sees(c,u))continue; // playlists are private to their owner
       if(s.Length>1)s.Append(',');
       s.Append("{\"id\":"+c.Id+",\"name\":"+Q(c.Name)+",\"kind\":"+Q(c.Kind)+",\"count\":"+c.ItemIds.Count+"}");
     }
