@@ -317,7 +317,7 @@ class Api {
     foreach(var s in store.Shows){ if(s.Deleted)continue; if(s.State==MatchState.Matched)matched++; }
     return "{\"movies\":"+store.Movies.Count+",\"shows\":"+store.Shows.Count+",\"episodes\":"+store.Episodes.Count
       +",\"jobs\":"+store.Jobs.Count+",\"activeJobs\":"+tx.ActiveCount()+",\"probed\":"+probed+",\"matched\":"+matched
-      +",\"version\":"+Q("0.3.0")
+      +",\"version\":"+Q(Version.Number)
       +",\"libraries\":["+LibsJson(new SystemAdmin())+"]}";
   }
   public string SettingsJson()=>"{\"name\":"+Q(cfg.Name)+",\"port\":"+cfg.Port+",\"bind\":"+Q(cfg.Bind)+",\"allowUnauth\":"+(cfg.AllowUnauthLAN?1:0)+",\"publicUrl\":"+Q(cfg.PublicURL)+",\"tmdbKey\":"+Q(cfg.TMDBKey)+",\"tmdbBundled\":"+(cfg.UsingBundledTmdb?1:0)+",\"tvdbKey\":"+Q(cfg.TVDBKey)+",\"remoteCap\":"+cfg.RemoteCapKbps+",\"maxTranscodes\":"+cfg.MaxConcurrentTranscodes+",\"scanner\":"+(cfg.Scanner?1:0)+",\"hwAccel\":"+Q(cfg.HwAccel??"auto")+",\"allowedOrigins\":"+Q(cfg.AllowedOrigins??"")+",\"omdbKey\":"+Q(cfg.OMDbKey)+",\"providerTermsAccepted\":"+Q(cfg.ProviderTermsAccepted??"")+",\"movieAgents\":"+Q(cfg.MovieAgents??"")+",\"showAgents\":"+Q(cfg.ShowAgents??"")+",\"relayUrl\":"+Q(cfg.RelayUrl??"")+",\"relayAccount\":"+Q(cfg.RelayAccount??"")+",\"relaySecretSet\":"+(string.IsNullOrEmpty(cfg.RelaySecret)?0:1)+"}";
@@ -503,7 +503,7 @@ class Api {
     path=path.Trim().Trim('"');
     if(path==""||!Directory.Exists(path))return;
     foreach(var l in store.Libraries)if(l.Path.TrimEnd('\\')==path.TrimEnd('\\'))return;
-    var lib=new Library{Id=store.NewId(),Path=path,Type=(LibraryType)(type==1?1:0)};
+    var lib=new Library{Id=store.NewId(),Path=path,Type=type==1?LibraryType.TVShows:LibraryType.Movies};
     store.Libraries.Add(lib);
     store.Save();
   }

@@ -208,7 +208,7 @@ internal class HttpApi
         if (path == "/api/user") { WriteJson(ctx, api.UserJson(user)); return; }
         if (path == "/api/libraries") { WriteJson(ctx, api.ScanPost()); return; }
         if (path == "/api/libraries/add" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
             api.AddLibrary(Str(b, "path"), NumJ(b, "type")); // add now, scan async, then watch it
             if (ScanAction != null) new System.Threading.Thread(() => {
@@ -218,16 +218,16 @@ internal class HttpApi
             WriteJson(ctx, "{\"ok\":1}"); return;
         }
         if (path == "/api/libraries/remove" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req)); api.RemoveLibrary(NumJ(b, "id")); WriteJson(ctx, "{\"ok\":1}"); return;
         }
         if (path == "/api/dialog/folder" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var p = OpenFolderDialog(); // built-in native dialog - blocks until the user picks or cancels
             WriteJson(ctx, p == "" ? "{\"path\":\"\"}" : $"{{\"path\":\"{p.Replace("\\", "\\\\")}\"}}"); return;
         }
         if (path.StartsWith("/api/browse")) {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, api.BrowseJson(Q(req, "path"))); return;
         }
         if (path.StartsWith("/api/movies")) { WriteJson(ctx, api.MoviesJson(user, Q(req, "q"), NumQ(req, "limit"), NumQ(req, "offset"), Q(req, "watch"), Q(req, "genre"), NumQ(req, "year"), NumQ(req, "minHeight"), NumQD(req, "minRating"))); return; }
@@ -257,7 +257,7 @@ internal class HttpApi
             return;
         }
         if (path == "/api/match/search") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, api.MatchSearch(user, Q(req, "q"), NumQ(req, "year"), Q(req, "kind"))); return;
         }
         // Collections, listed per kind for the signed-in user.
@@ -293,7 +293,7 @@ internal class HttpApi
             var b = ParseBody(ReadBody(req)); api.UpNextRemove(user, NumJ(b, "id")); WriteJson(ctx, "{\"ok\":1}"); return;
         }
         if (path == "/api/edit" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
             var ok = api.EditItem(user, NumJ(b, "id"), Str(b, "title"), NumJ(b, "year"), Str(b, "summary"));
             WriteJson(ctx, ok ? "{\"ok\":1}" : "{\"error\":\"not found\"}", ok ? 200 : 404); return;
@@ -304,7 +304,7 @@ internal class HttpApi
             WriteJson(ctx, api.NextEpisodeJson(id)); return;
         }
         if (path == "/api/transcoder" && req.HttpMethod == "GET") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, Hardware.Json(cfg, Q(req, "probe") == "1")); return;
         }
         if (path == "/api/avatar" && req.HttpMethod == "POST") {
@@ -313,42 +313,42 @@ internal class HttpApi
             WriteJson(ctx, api.SetAvatar(user, Str(b, "url"))); return;
         }
         if (path == "/api/relay" && req.HttpMethod == "GET") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, api.RelayJson(RelayState)); return;
         }
         if (path == "/api/net/probe") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, NetProbe.Json(cfg)); return;
         }
         if (path == "/api/remote/test" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, api.TestRemote()); return;
         }
         if (path == "/api/autostart" && req.HttpMethod == "GET") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, Autostart.Json()); return;
         }
         if (path == "/api/autostart" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
             var err = Autostart.Set(NumJ(b, "enabled") == 1);
             WriteJson(ctx, err == "" ? Autostart.Json() : "{\"error\":\"" + err.Replace("\"", "'") + "\"}"); return;
         }
         if (path == "/api/agents") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, api.AgentsJson()); return;
         }
         if (path == "/api/tasks" && req.HttpMethod == "GET") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, api.TaskListJson()); return;
         }
         if (path == "/api/tasks/run" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
             WriteJson(ctx, api.RunTask(user, Str(b, "id"))); return;
         }
         if (path == "/api/logs" && req.HttpMethod == "GET") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var dir = System.IO.Path.Combine(store.DataDir, "logs");
             if (!System.IO.Directory.Exists(dir)) { WriteJson(ctx, "[]"); return; }
             var files = System.IO.Directory.GetFiles(dir, "flex-*.log");
@@ -361,7 +361,7 @@ internal class HttpApi
             WriteJson(ctx, sb2.Append(']').ToString()); return;
         }
         if (path == "/api/logs/tail" && req.HttpMethod == "GET") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var name = System.IO.Path.GetFileName(Q(req, "file")); // basename only - no traversal
             var file = System.IO.Path.Combine(store.DataDir, "logs", name);
             if (!System.IO.File.Exists(file)) { WriteJson(ctx, "{\"error\":\"not found\"}", 404); return; }
@@ -370,7 +370,7 @@ internal class HttpApi
             WriteJson(ctx, System.Text.Json.JsonSerializer.Serialize(tail)); return;
         }
         if (path == "/api/match" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
             WriteJson(ctx, api.ApplyMatch(user, NumJ(b, "id"), NumJ(b, "tmdbId"), Str(b, "kind"))); return;
         }
@@ -380,34 +380,34 @@ internal class HttpApi
             WriteJson(ctx, api.DeleteItem(user, NumJ(b, "id"))); return;
         }
         if (path == "/api/settings" && req.HttpMethod == "GET") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, api.SettingsJson()); return;
         }
         if (path == "/api/settings" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
             var ok = api.UpdateSettings(Str(b, "name"), NumJ(b, "port"), Str(b, "tmdbKey"), Str(b, "tvdbKey"), NumJ(b, "remoteCap"), NumJ(b, "maxTranscodes"), Str(b, "bind"), HasJ(b, "allowUnauth") ? NumJ(b, "allowUnauth") : -1, Str(b, "hwAccel"), Str(b, "allowedOrigins"), Str(b, "publicUrl"), Str(b, "omdbKey"), Str(b, "movieAgents"), Str(b, "showAgents"), Str(b, "relayUrl"), Str(b, "relayAccount"), Str(b, "relaySecret"), HasJ(b, "providerAccepted") ? NumJ(b, "providerAccepted") : -1);
             WriteJson(ctx, ok ? "{\"ok\":1}" : "{\"error\":\"accept the TVDB/OMDb terms before saving those keys\"}", ok ? 200 : 400); return;
         }
         if (path == "/api/users" && req.HttpMethod == "GET") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, api.UsersJson()); return;
         }
         if (path == "/api/users" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
             var u = auth.CreateUser(Str(b, "name"), Str(b, "password"), Str(b, "pin"), NumJ(b, "maxKbps"), NumJ(b, "allowDelete") == 1);
             var uid = u != null ? System.Text.Json.JsonSerializer.Serialize(u.Id) : "";
             WriteJson(ctx, u != null ? $"{{\"id\":{uid}}}" : "{\"error\":\"bad input\"}", u != null ? 200 : 400); return;
         }
         if (path.StartsWith("/api/users/") && req.HttpMethod == "DELETE") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var uid = path.Substring("/api/users/".Length);
             var u = auth.FindUser(uid); if (u == null) { WriteJson(ctx, "{\"error\":\"not found\"}", 404); return; }
             auth.DeleteUser(u); WriteJson(ctx, "{\"ok\":1}"); return;
         }
         if (path.StartsWith("/api/users/") && req.HttpMethod == "PUT") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var uid = path.Substring("/api/users/".Length);
             var u = auth.FindUser(uid); if (u == null) { WriteJson(ctx, "{\"error\":\"not found\"}", 404); return; }
             var b = ParseBody(ReadBody(req));
@@ -418,7 +418,7 @@ internal class HttpApi
             store.Save(); WriteJson(ctx, "{\"ok\":1}"); return;
         }
         if (path == "/api/stop" && req.HttpMethod == "POST") {
-            if (user == null || user.Role != 0) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
+            if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             WriteJson(ctx, "{\"stopping\":1}");
             if (ShutdownAction != null) new System.Threading.Thread(() => ShutdownAction()) { IsBackground = true }.Start();
             return;
