@@ -238,10 +238,10 @@ class Api {
       if(year>0 && sh.Year!=year)continue;
       if(minRating>0 && sh.Rating<minRating)continue;
       if(watch!=""){
-        long un2=UnwatchedCount(sh.Id);
-        bool fully2=store.EpisodesFor(sh.Id).Count>0 && un2==0;
-        if(watch=="unwatched"&&fully2)continue;
-        if(watch=="watched"&&!fully2)continue;
+        long unwatched=UnwatchedCount(sh.Id);
+        bool fullyWatched=store.EpisodesFor(sh.Id).Count>0 && unwatched==0;
+        if(watch=="unwatched"&&fullyWatched)continue;
+        if(watch=="watched"&&!fullyWatched)continue;
       }
       if(count++<offset) continue;
       if(limit>0 && count>offset+limit) break;
@@ -491,7 +491,7 @@ class Api {
   }
 
   // ---------- library management ----------
-  public string ScanPost(){
+  public string LibrariesJson(){
     var s=new StringBuilder("[");
     foreach(var l in store.Libraries){
       if(s.Length>1)s.Append(',');

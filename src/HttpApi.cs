@@ -11,11 +11,11 @@ internal class HttpApi
     private HttpListener? listener; private bool running;
     private System.Threading.Thread? worker;
 
-    public Action? ScanAction;      // server.cs kicks an async library scan from here
-    public Func<string>? RelayState; // server.cs's relay tunnel state, for /api/relay
-    public Action? ShutdownAction;  // server.cs's graceful stop, backs /api/stop + the Admin page's Stop button
+    public Action? ScanAction;      // Program kicks an async library scan from here
+    public Func<string>? RelayState; // Program's relay tunnel state, for /api/relay
+    public Action? ShutdownAction;  // Program's graceful stop, backs /api/stop + the Admin page's Stop button
     public string LastStartError = ""; // why Start() last failed, for the status display
-    public ServerIdentity? Identity; // server.cs's key, for /api/identity
+    public ServerIdentity? Identity; // Program's key, for /api/identity
 
     public HttpApi(Config c, Store s, Api a, Auth au)
     { cfg = c; store = s; api = a; auth = au; }
@@ -171,11 +171,11 @@ internal class HttpApi
         }
 
         if (path == "/auth/login" && req.HttpMethod == "POST") {
-            var ip2 = req.RemoteEndPoint != null ? req.RemoteEndPoint.Address.ToString() : "?";
-            if (auth.LoginLocked(ip2)) { WriteJson(ctx, "{\"error\":\"too many failures, try again later\"}", 429); return; }
-            var b2 = ParseBody(ReadBody(req));
-            var lr = api.Login(Str(b2, "user"), Str(b2, "password"));
-            if (lr.Contains("bad credentials")) auth.LoginFailed(ip2); else auth.LoginSucceeded(ip2);
+            var remoteIp = req.RemoteEndPoint != null ? req.RemoteEndPoint.Address.ToString() : "?";
+            if (auth.LoginLocked(remoteIp)) { WriteJson(ctx, "{\"error\":\"too many failures, try again later\"}", 429); return; }
+            var b = ParseBody(ReadBody(req));
+            var lr = api.Login(Str(b, "user"), Str(b, "password"));
+            if (lr.Contains("bad credentials")) auth.LoginFailed(remoteIp); else auth.LoginSucceeded(remoteIp);
             WriteJson(ctx, lr); return;
         }
 
@@ -206,7 +206,7 @@ internal class HttpApi
             WriteJson(ctx, api.CreateLogin(token, Str(b, "name"), Str(b, "password"), Str(b, "pin"))); return;
         }
         if (path == "/api/user") { WriteJson(ctx, api.UserJson(user)); return; }
-        if (path == "/api/libraries") { WriteJson(ctx, api.ScanPost()); return; }
+        if (path == "/api/libraries") { WriteJson(ctx, api.LibrariesJson()); return; }
         if (path == "/api/libraries/add" && req.HttpMethod == "POST") {
             if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
             var b = ParseBody(ReadBody(req));
@@ -233,7 +233,7 @@ internal class HttpApi
         if (path.StartsWith("/api/movies")) { WriteJson(ctx, api.MoviesJson(user, Q(req, "q"), NumQ(req, "limit"), NumQ(req, "offset"), Q(req, "watch"), Q(req, "genre"), NumQ(req, "year"), NumQ(req, "minHeight"), NumQD(req, "minRating"))); return; }
         if (path.StartsWith("/api/shows")) { WriteJson(ctx, api.ShowsJson(user, Q(req, "q"), NumQ(req, "limit"), NumQ(req, "offset"), Q(req, "watch"), Q(req, "genre"), NumQ(req, "year"), NumQ(req, "minHeight"), NumQD(req, "minRating"))); return; }
         if (path == "/api/facets") { WriteJson(ctx, api.FacetsJson(user, Q(req, "kind"))); return; }
-        if (path.StartsWith("/api/show/")) { WriteJson(ctx, api.ShowJson(user, NumQ2(path, 10))); return; }
+        if (path.StartsWith("/api/show/")) { WriteJson(ctx, api.ShowJson(user, NumPath(path, 10))); return; }
         if (path.StartsWith("/api/search")) { WriteJson(ctx, api.SearchJson(user, Q(req, "q"))); return; }
         if (path == "/api/continue") { WriteJson(ctx, api.ContinueJson(user)); return; }
         if (path == "/api/play" && req.HttpMethod == "POST") {
@@ -353,12 +353,12 @@ internal class HttpApi
             if (!System.IO.Directory.Exists(dir)) { WriteJson(ctx, "[]"); return; }
             var files = System.IO.Directory.GetFiles(dir, "flex-*.log");
             Array.Sort(files);
-            var sb2 = new System.Text.StringBuilder("[");
+            var sb = new System.Text.StringBuilder("[");
             for (int i = Math.Max(0, files.Length - 7); i < files.Length; i++) {
-                if (sb2.Length > 1) sb2.Append(',');
-                sb2.Append("{\"name\":" + System.Text.Json.JsonSerializer.Serialize(System.IO.Path.GetFileName(files[i])) + ",\"size\":" + new System.IO.FileInfo(files[i]).Length + "}");
+                if (sb.Length > 1) sb.Append(',');
+                sb.Append("{\"name\":" + System.Text.Json.JsonSerializer.Serialize(System.IO.Path.GetFileName(files[i])) + ",\"size\":" + new System.IO.FileInfo(files[i]).Length + "}");
             }
-            WriteJson(ctx, sb2.Append(']').ToString()); return;
+            WriteJson(ctx, sb.Append(']').ToString()); return;
         }
         if (path == "/api/logs/tail" && req.HttpMethod == "GET") {
             if (user == null || user.Role != Role.Admin) { WriteJson(ctx, "{\"error\":\"admin only\"}", 403); return; }
@@ -432,7 +432,7 @@ internal class HttpApi
                     WriteText(ctx, m, "application/vnd.apple.mpegurl"); return;
                 }
                 if (parts.Length == 4 && tx != null) {
-                    var file = txFile(vid, parts[2], parts[3]);
+                    var file = TranscodeFile(vid, parts[2], parts[3]);
                     if (file != "") { WriteFile(ctx, file); return; }
                     WriteJson(ctx, "{\"error\":\"not ready\"}", 404); return;
                 }
@@ -487,11 +487,11 @@ internal class HttpApi
         WriteJson(ctx, "{\"error\":\"not found\"}", 404);
     }
 
-    private long NumQ2(string s, int start) { try { return long.Parse(s.Substring(start)); } catch (Exception) { return 0; } }
+    private long NumPath(string s, int start) { try { return long.Parse(s.Substring(start)); } catch (Exception) { return 0; } }
 
-    // "sub.vtt" is a subtitle track (extracted by transcode.cs), not an .ts segment - routed here
+    // "sub.vtt" is a subtitle track (extracted by Transcoder), not an .ts segment - routed here
     // separately so the .ts parse below only ever deals with real segment filenames.
-    private string txFile(long id, string rung, string file)
+    private string TranscodeFile(long id, string rung, string file)
     {
         if (file == "index.m3u8") { var pl = tx!.Playlist(id, rung); return System.IO.File.Exists(pl) ? pl : ""; }
         if (file == "sub.vtt") { var f = System.IO.Path.Combine(cfg.DataDir, "transcode", id.ToString(), rung, "sub.vtt"); return System.IO.File.Exists(f) ? f : ""; }

@@ -470,7 +470,7 @@ internal sealed class Metadata
         // the first call after midnight UTC.
         if (tvdbToken != "" && tvdbTokenAt == DateTime.UtcNow.ToString("yyyy-MM-dd")) return tvdbToken;
         // The key is placed in the JSON body without escaping.
-        var doc = GetJson("{\"apiKey\":\"" + cfg.TVDBKey + "\"}", "https://api4.thetvdb.com/v4/login");
+        var doc = PostJson("{\"apiKey\":\"" + cfg.TVDBKey + "\"}", "https://api4.thetvdb.com/v4/login");
         if (doc == null) { Log.Warn("match: TVDB login failed"); return ""; }
         string tok = Str(Obj(doc), "token");
         // An empty token is not cached, so every TVDB attempt retries the login until one
@@ -866,7 +866,7 @@ internal sealed class Metadata
         try { string s = http.GetStringAsync(url).Result; System.Threading.Thread.Sleep(120); return JsonDocument.Parse(s); }
         catch { return null; }
     }
-    private JsonDocument GetJson(string body, string url)
+    private JsonDocument PostJson(string body, string url)
     {
         try
         {

@@ -83,12 +83,12 @@ class TrayWindow
                 menu.Items.Add(item);
             }
             // The state is queried on every menu opening, which is an HTTP call on the UI thread.
-            menu.Opening += (s2, e2) => RefreshState();
+            menu.Opening += (_, __) => RefreshState();
 
             icon.ContextMenuStrip = menu;
-            icon.MouseClick += (s2, e2) =>
+            icon.MouseClick += (_, e) =>
             {
-                if (e2.Button == MouseButtons.Left) OpenWebUi();
+                if (e.Button == MouseButtons.Left) OpenWebUi();
             };
             icon.Visible = true;
 
