@@ -16,7 +16,7 @@ internal static class AvatarImage {
         try { bytes = Convert.FromBase64String(dataUrl.Substring(comma + 1)); }
         catch (FormatException) { return new Result { Error = "bad base64" }; }
         if (bytes.Length > MAX_BYTES) return new Result { Error = "image larger than 1 MB" };
-        bool png = bytes.Length > 8 && bytes[0] == 0x89 && bytes[1] == (byte)'P' && bytes[2] == (byte)'N' && bytes[3] == (byte)'G';
+        bool png = bytes.Length > 8 && bytes[0] == 0x89 && bytes[1] == 'P' && bytes[2] == 'N' && bytes[3] == 'G';
         bool jpg = bytes.Length > 3 && bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF;
         if (!png && !jpg) return new Result { Error = "only PNG or JPEG images" };
         string ext = png ? "png" : "jpg";

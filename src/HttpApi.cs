@@ -443,7 +443,7 @@ internal class HttpApi
             // /thumb/{id}/{ms} - one jpg frame out of a title, for the player's seek preview
             var parts = path.TrimStart('/').Split('/');
             if (parts.Length == 3 && long.TryParse(parts[1], out long tid) && long.TryParse(parts[2], out long ms)) {
-                var item = store.FindMovie(tid) as MediaBase ?? (MediaBase?)store.FindEpisode(tid);
+                var item = store.FindMovie(tid) as MediaBase ?? store.FindEpisode(tid);
                 if (item != null) {
                     var jpg = Sprite.FrameAt(cfg, store.DataDir, item.FilePath, tid, ms / 1000);
                     if (jpg != "") { ctx.Response.Headers.Add("Cache-Control", "public, max-age=86400"); WriteFile(ctx, jpg); return; }

@@ -168,11 +168,10 @@ internal class Scanner
 
             // Known file - refresh only if it changed on disk, which is what makes a
             // rescan cheap.
-            existing.TryGetValue(f, out var known);
+            existing.TryGetValue(f, out var k);
             MediaBase item;
-            if (known != null)
+            if (k != null)
             {
-                var k = known;
                 // Re-derive TV episode fields from the filename, so a stale
                 // season/episode number from a prior bad parse gets re-extracted
                 // in place rather than sitting wrong forever.
