@@ -2,8 +2,8 @@ using System.Text.Json.Nodes;
 
 namespace Flex.Tests;
 
-/// <summary>One test a job, against a program holding a scanned movie and TV library.</summary>
-public class JobTests : IClassFixture<JobTests.Shared> {
+/// <summary>One test a feature, against a program holding a scanned movie and TV library.</summary>
+public class FeatureTests : IClassFixture<FeatureTests.Shared> {
     public class Shared : IDisposable {
         public readonly Server S = new(c => c["TMDBKey"] = "stub-key");
         public readonly string Movies, Tv;
@@ -37,7 +37,7 @@ public class JobTests : IClassFixture<JobTests.Shared> {
 
     private readonly Shared f;
     private readonly Server s;
-    public JobTests(Shared f) { this.f = f; s = f.S; }
+    public FeatureTests(Shared f) { this.f = f; s = f.S; }
 
     private JsonArray Movies(string query = "") => s.Api("/api/movies" + query).AsArray();
     private static string[] Titles(JsonArray a, string key = "title") => a.Select(x => x![key]!.GetValue<string>()).ToArray();

@@ -2,8 +2,8 @@ using System.Text.Json.Nodes;
 
 namespace Flex.Tests;
 
-/// <summary>Parts that nothing joined and slips that gave wrong results, through the running program.</summary>
-public class MendTests : IClassFixture<MendTests.Shared> {
+/// <summary>Faults once found (parts left unconnected, wrong results), through the running program.</summary>
+public class RegressionTests : IClassFixture<RegressionTests.Shared> {
     public class Shared : IDisposable {
         public readonly Server S = new();
         public readonly string Movies;
@@ -23,7 +23,7 @@ public class MendTests : IClassFixture<MendTests.Shared> {
     }
 
     private readonly Server s;
-    public MendTests(Shared f) { s = f.S; }
+    public RegressionTests(Shared f) { s = f.S; }
 
     private JsonNode Movie(string title) =>
         s.Api("/api/movies").AsArray().First(m => m!["title"]!.GetValue<string>() == title)!;
