@@ -515,9 +515,9 @@ internal sealed class Metadata
             var art = ParseTxt(Send(Bearer("https://api4.thetvdb.com/v4/series/" + s.ExternalId + "/art?type=10", token)));
             if (art != null)
             {
-                var data2 = Try(Obj(art), "data");
-                if (!JsonX.IsUndefined(data2))
-                    foreach (var e in JsonX.AsArray(data2))
+                var artData = Try(Obj(art), "data");
+                if (!JsonX.IsUndefined(artData))
+                    foreach (var e in JsonX.AsArray(artData))
                     {
                         string u = Str(e, "image");
                         if (u != "") { SaveArt("https://artworks.thetvdb.com" + u, s, "poster"); break; }
