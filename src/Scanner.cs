@@ -18,7 +18,8 @@ internal class Scanner
     /// </summary>
     public static void WatchLibraries(Store store, Action<Library> rescan)
     {
-        foreach (var lib in store.Libraries)
+        // ToList takes a copy, so a library added while this runs does not break the loop.
+        foreach (var lib in store.Libraries.ToList())
         {
             // Keyed by library id, so a library whose path changes keeps its old watcher until
             // UnwatchAll.

@@ -80,6 +80,22 @@ public class RegressionTests : IClassFixture<RegressionTests.Shared> {
     }
 
     [Fact]
+    public void LibrariesAddedWhileTheFirstIsWatchedKeepTheServerUp() {
+        // Once the first library is scanned its add starts watching the libraries; more adds land meanwhile.
+        using var own = new Server();
+        var dirs = Enumerable.Range(0, 20).Select(i => Directory.CreateDirectory(Path.Combine(own.Root, "lib" + i)).FullName).ToList();
+        Media.Clip(Path.Combine(dirs[0], "First In (2001).mp4"), 1, 240);
+        // Many folders make watching the first library take a while.
+        for (int i = 0; i < 5000; i++) Directory.CreateDirectory(Path.Combine(dirs[0], "f" + i));
+        JsonNode Add(string dir) => own.Post("/api/libraries/add", new JsonObject { ["path"] = dir, ["type"] = 0 }, own.Owner).Json;
+        Add(dirs[0]);
+        var end = DateTime.UtcNow.AddSeconds(60);
+        while (own.Api("/api/libraries")[0]!["lastScan"]!.GetValue<long>() == 0 && DateTime.UtcNow < end) { }
+        foreach (var dir in dirs.Skip(1)) { Assert.Equal(1, Add(dir)["ok"]!.GetValue<int>()); Thread.Sleep(20); }
+        Server.Until(() => own.Api("/api/libraries").AsArray().All(l => l!["lastScan"]!.GetValue<long>() > 0), 60, "libraries were not scanned");
+    }
+
+    [Fact]
     public void OwnerCreatesLoginsThroughAuthCreate() {
         var made = s.Post("/auth/create", new JsonObject { ["name"] = "carl", ["password"] = "pw-carl" }, s.Owner).Json;
         Assert.Equal("carl", made["name"]!.GetValue<string>());
